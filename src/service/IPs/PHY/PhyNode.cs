@@ -872,7 +872,7 @@ namespace Teldetra.CardDriver
                     {
                         iRelt = -255;
                     }
-                    Logger.WarnDetailed(string.Join(",", deviceIndexArray), "DMA", "write", PcieErrorCodes.ErrorMessages[iRelt]);
+                    Logger.WarnDetailed(string.Join(",", deviceIndexArray), "DMA", "read", PcieErrorCodes.ErrorMessages[iRelt]);
                 }
             }
             catch (ErrorHandler.Models.SITEException err)
