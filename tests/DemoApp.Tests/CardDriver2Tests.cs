@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ErrorHandler.Models;
 using PcieRegisterDemo;
 using Teldetra.CardDriver;
 using Xunit;
@@ -100,6 +101,21 @@ namespace DemoApp.Tests
         }
 
         [Fact]
+        public void ValueListsLongerThanTheSizeWriteOnlyTheSize()
+        {
+            uint[] uHandles = OpenAll().Select(handle => (uint)handle).ToArray();
+            List<List<uint>> values = Enumerable.Repeat(Enumerable.Range(1, 16).Select(value => (uint)value).ToList(), 2).ToList();
+            List<List<uint>> read = new List<List<uint>> { null, null };
+
+            CardDriver2.RegisterWrite(uHandles, 2, new uint[] { 0x30, 0x30 }, new uint[] { 2, 2 }, values);
+            CardDriver2.DMAWrite(uHandles, 2, new ulong[] { 0xA00, 0xA00 }, new uint[] { 2, 2 }, values);
+            CardDriver2.RegisterRead(uHandles, 2, new uint[] { 0x30, 0x30 }, new uint[] { 3, 3 }, ref read);
+            Assert.Equal(new uint[] { 1, 2, 0 }, read[1]);
+            CardDriver2.DMARead(uHandles, 2, new ulong[] { 0xA00, 0xA00 }, new uint[] { 3, 3 }, ref read);
+            Assert.Equal(new uint[] { 1, 2, 0 }, read[1]);
+        }
+
+        [Fact]
         public void CloseLeavesNoCardOpen()
         {
             int[] handles = OpenAll();
@@ -110,6 +126,37 @@ namespace DemoApp.Tests
 
             Assert.Equal("", closeError);
             Assert.Contains("register | read | There specificed device is not exist.", error);
+        }
+
+        [Fact]
+        public void FewerValuesOrSizesThanCardsThrowTheLoggedErrorInEveryForm()
+        {
+            int[] open = OpenAll();
+            int[] handles = { open[0], open[1], open[0] };
+            uint[] uHandles = handles.Select(handle => (uint)handle).ToArray();
+            Func<int, List<List<uint>>> lists = count => Enumerable.Repeat(new List<uint> { 1 }, count).ToList();
+            Func<int, int[][]> arrays = count => Enumerable.Repeat(new[] { 1 }, count).ToArray();
+            uint[] sizes = { 1, 1, 1 };
+            int[] intSizes = { 1, 1, 1 };
+            Action<int>[] calls =
+            {
+                count => CardDriver2.RegisterWrite(uHandles, 3, new uint[3], sizes, lists(count)),
+                count => { List<List<uint>> read = lists(3); CardDriver2.RegisterRead(uHandles, 3, new uint[3], sizes.Take(count).ToArray(), ref read); },
+                count => CardDriver2.DMAWrite(uHandles, 3, new ulong[3], sizes, lists(count)),
+                count => { List<List<uint>> read = lists(3); CardDriver2.DMARead(uHandles, 3, new ulong[3], sizes.Take(count).ToArray(), ref read); },
+                count => CardDriver2.RegisterWrite(handles, 3, new int[3], intSizes, arrays(count)),
+                count => { int[][] read = arrays(count); CardDriver2.RegisterRead(handles, 3, new int[3], intSizes, ref read); },
+                count => CardDriver2.DMAWrite(handles, 3, new long[3], intSizes, arrays(count)),
+                count => { int[][] read = arrays(count); CardDriver2.DMARead(handles, 3, new long[3], intSizes, ref read); },
+                count => CardDriver2.DMAWrite(handles, 3, new int[3], new int[3], intSizes, arrays(count)),
+                count => { int[][] read = arrays(count); CardDriver2.DMARead(handles, 3, new int[3], new int[3], intSizes, ref read); },
+            };
+
+            foreach (Action<int> call in calls)
+            {
+                call(3);
+                Capture.Run(() => Assert.Throws<SITEException>(() => call(1)));
+            }
         }
 
         [Fact]

@@ -233,6 +233,7 @@ namespace Teldetra.CardDriver
 
             IntPtr pDataArray = Marshal.AllocHGlobal(sizeof(UInt32*) * (int)deviceCount);
             UInt32** pdataArray = (UInt32**)pDataArray.ToPointer();
+            new Span<IntPtr>(pdataArray, (int)deviceCount).Clear();
 
             GCHandle pinDeviceIndexArray = GCHandle.Alloc(deviceIndexArray, GCHandleType.Pinned);
             GCHandle pinOffset = GCHandle.Alloc(offset, GCHandleType.Pinned);
@@ -247,7 +248,7 @@ namespace Teldetra.CardDriver
                     byte[] data = new byte[buffers.Length * 4];
                     Marshal.Copy(pBuffers, data, 0, data.Length);
                     IntPtr uiBuffers = Marshal.AllocHGlobal(4 * ((int)intSize[i]));
-                    Marshal.Copy(data, 0, uiBuffers, data.Length);
+                    Marshal.Copy(data, 0, uiBuffers, Math.Min(data.Length, 4 * (int)intSize[i]));
                     pdataArray[i] = (UInt32*)uiBuffers.ToPointer();
                 }
                 int iRelt = MulPcieNative.MulPCIE_RegisterWrite_DWord((uint*)pinDeviceIndexArray.AddrOfPinnedObject().ToPointer(), deviceCount, (uint*)pinOffset.AddrOfPinnedObject().ToPointer(), (uint*)pinIntSize.AddrOfPinnedObject().ToPointer(), pdataArray);
@@ -339,7 +340,10 @@ namespace Teldetra.CardDriver
 
                 for (int i = 0; i < deviceCount; i++)
                 {
-                    gchandle[i].Free();
+                    if (gchandle[i].IsAllocated)
+                    {
+                        gchandle[i].Free();
+                    }
                 }
                 Marshal.FreeHGlobal((IntPtr)pdataArray);
             }
@@ -363,6 +367,7 @@ namespace Teldetra.CardDriver
 
             IntPtr pDataArray = Marshal.AllocHGlobal(sizeof(UInt32*) * (int)deviceCount);
             UInt32** pdataArray = (UInt32**)pDataArray.ToPointer();
+            new Span<IntPtr>(pdataArray, (int)deviceCount).Clear();
 
             GCHandle pinDeviceIndexArray = GCHandle.Alloc(deviceIndexArray, GCHandleType.Pinned);
             GCHandle pinOffset = GCHandle.Alloc(offset, GCHandleType.Pinned);
@@ -479,7 +484,10 @@ namespace Teldetra.CardDriver
 
                 for (int i = 0; i < deviceCount; i++)
                 {
-                    gchandle[i].Free();
+                    if (gchandle[i].IsAllocated)
+                    {
+                        gchandle[i].Free();
+                    }
                 }
                 Marshal.FreeHGlobal((IntPtr)pdataArray);
             }
@@ -503,6 +511,7 @@ namespace Teldetra.CardDriver
 
             IntPtr pDataArray = Marshal.AllocHGlobal(sizeof(UInt32*) * (int)deviceCount);
             UInt32** pdataArray = (UInt32**)pDataArray.ToPointer();
+            new Span<IntPtr>(pdataArray, (int)deviceCount).Clear();
 
             GCHandle pinDeviceIndexArray = GCHandle.Alloc(deviceIndexArray, GCHandleType.Pinned);
             GCHandle pinOffset = GCHandle.Alloc(offset, GCHandleType.Pinned);
@@ -518,7 +527,7 @@ namespace Teldetra.CardDriver
                     byte[] data = new byte[buffers.Length * 4];
                     Marshal.Copy(pBuffers, data, 0, data.Length);
                     IntPtr uiBuffers = Marshal.AllocHGlobal(4 * ((int)intSize[i]));
-                    Marshal.Copy(data, 0, uiBuffers, data.Length);
+                    Marshal.Copy(data, 0, uiBuffers, Math.Min(data.Length, 4 * (int)intSize[i]));
                     pdataArray[i] = (UInt32*)uiBuffers.ToPointer();
                 }
 
@@ -611,7 +620,10 @@ namespace Teldetra.CardDriver
                 pinIntSize.Free();
                 for (int i = 0; i < deviceCount; i++)
                 {
-                    gchandle[i].Free();
+                    if (gchandle[i].IsAllocated)
+                    {
+                        gchandle[i].Free();
+                    }
                 }
                 Marshal.FreeHGlobal((IntPtr)pdataArray);
             }
@@ -678,7 +690,10 @@ namespace Teldetra.CardDriver
                 pinIntSize.Free();
                 for (int i = 0; i < deviceCount; i++)
                 {
-                    gchandle[i].Free();
+                    if (gchandle[i].IsAllocated)
+                    {
+                        gchandle[i].Free();
+                    }
                 }
                 Marshal.FreeHGlobal((IntPtr)pdataArray);
             }
@@ -703,6 +718,7 @@ namespace Teldetra.CardDriver
 
             IntPtr pDataArray = Marshal.AllocHGlobal(sizeof(UInt32*) * (int)deviceCount);
             UInt32** pdataArray = (UInt32**)pDataArray.ToPointer();
+            new Span<IntPtr>(pdataArray, (int)deviceCount).Clear();
 
             GCHandle pinDeviceIndexArray = GCHandle.Alloc(deviceIndexArray, GCHandleType.Pinned);
             GCHandle pinOffset = GCHandle.Alloc(offset, GCHandleType.Pinned);
@@ -822,7 +838,10 @@ namespace Teldetra.CardDriver
                 pinIntSize.Free();
                 for (int i = 0; i < deviceCount; i++)
                 {
-                    gchandle[i].Free();
+                    if (gchandle[i].IsAllocated)
+                    {
+                        gchandle[i].Free();
+                    }
                 }
                 Marshal.FreeHGlobal((IntPtr)pdataArray);
             }
@@ -891,7 +910,10 @@ namespace Teldetra.CardDriver
                 pinIntSize.Free();
                 for (int i = 0; i < deviceCount; i++)
                 {
-                    gchandle[i].Free();
+                    if (gchandle[i].IsAllocated)
+                    {
+                        gchandle[i].Free();
+                    }
                 }
                 Marshal.FreeHGlobal((IntPtr)pdataArray);
             }
