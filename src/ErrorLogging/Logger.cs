@@ -15,7 +15,7 @@ namespace ErrorLogging
             [MethodImpl(MethodImplOptions.NoInlining)]
             public virtual void WriteWarning(string message, string details)
             {
-                WriteWarning(message, details, (Exception)null);
+                WriteWarning(message, details, null);
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -27,7 +27,7 @@ namespace ErrorLogging
             [MethodImpl(MethodImplOptions.NoInlining)]
             public virtual void WriteError(string message, string details)
             {
-                WriteError(message, details, (Exception)null);
+                WriteError(message, details, null);
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -39,7 +39,7 @@ namespace ErrorLogging
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal void WriteWarningDetailed(string message, string details, string context, string extra)
             {
-                WriteWarningDetailedException(message, details, context, extra, (Exception)null);
+                WriteWarningDetailedException(message, details, context, extra, null);
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -98,7 +98,7 @@ namespace ErrorLogging
         {
             string stackTrace = new System.Diagnostics.StackTrace(1, true).ToString().Trim();
             string time = DateTime.Now.ToString();
-            reporter.WriteError(stackTrace, time, (Exception)null);
+            reporter.WriteError(stackTrace, time, null);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -31,18 +31,15 @@ namespace Teldetra.CardDriver
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static unsafe void Initial(UInt32 cardIDCode, ref UInt32[] busIDArray, ref UInt32[] handleArray, ref UInt32 cardCount)
         {
-            uint[] uESum = new UInt32[32];
-
             GCHandle pinBusIDArray = GCHandle.Alloc(busIDArray, GCHandleType.Pinned);
             GCHandle pinHandleIDArray = GCHandle.Alloc(handleArray, GCHandleType.Pinned);
-            GCHandle pinUESum = GCHandle.Alloc(uESum, GCHandleType.Pinned);
 
             uint tempCardCount = cardCount;
 
             int iRelt = -1;
             try
             {
-                iRelt = MulPcieNative.MulPCIE_Init(cardIDCode, (uint*)pinBusIDArray.AddrOfPinnedObject().ToPointer(), (uint*)pinHandleIDArray.AddrOfPinnedObject().ToPointer(), (uint*)(&tempCardCount));
+                iRelt = MulPcieNative.MulPCIE_Init(cardIDCode, (uint*)pinBusIDArray.AddrOfPinnedObject().ToPointer(), (uint*)pinHandleIDArray.AddrOfPinnedObject().ToPointer(), &tempCardCount);
                 if (iRelt != 0)
                 {
                     if (!PcieErrorCodes.ErrorMessages.ContainsKey(iRelt))
@@ -66,7 +63,6 @@ namespace Teldetra.CardDriver
             {
                 pinBusIDArray.Free();
                 pinHandleIDArray.Free();
-                pinUESum.Free();
             }
         }
 
@@ -80,11 +76,8 @@ namespace Teldetra.CardDriver
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static unsafe void Initial(Int32 cardIDCode, ref Int32[] busIDArray, ref Int32[] handleArray, ref Int32 cardCount)
         {
-            uint[] uESum = new UInt32[32];
-
             GCHandle pinBusIDArray = GCHandle.Alloc(busIDArray, GCHandleType.Pinned);
             GCHandle pinHandleIDArray = GCHandle.Alloc(handleArray, GCHandleType.Pinned);
-            GCHandle pinUESum = GCHandle.Alloc(uESum, GCHandleType.Pinned);
 
             int tempCardCount = cardCount;
 
@@ -115,7 +108,6 @@ namespace Teldetra.CardDriver
             {
                 pinBusIDArray.Free();
                 pinHandleIDArray.Free();
-                pinUESum.Free();
             }
         }
 
@@ -128,13 +120,54 @@ namespace Teldetra.CardDriver
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static unsafe void Initial(ref UInt32[] busIDArray, ref UInt32[] handleArray, ref UInt32 cardCount)
         {
-            uint[] uESum = new UInt32[32];
-
             GCHandle pinBusIDArray = GCHandle.Alloc(busIDArray, GCHandleType.Pinned);
             GCHandle pinHandleIDArray = GCHandle.Alloc(handleArray, GCHandleType.Pinned);
-            GCHandle pinUESum = GCHandle.Alloc(uESum, GCHandleType.Pinned);
 
             uint tempCardCount = cardCount;
+
+            int iRelt = -1;
+            try
+            {
+                iRelt = MulPcieNative.MulPCIE_Init_AllCard((uint*)pinBusIDArray.AddrOfPinnedObject().ToPointer(), (uint*)pinHandleIDArray.AddrOfPinnedObject().ToPointer(), &tempCardCount);
+                if (iRelt != 0)
+                {
+                    if (!PcieErrorCodes.ErrorMessages.ContainsKey(iRelt))
+                    {
+                        iRelt = -255;
+                    }
+                    Logger.Warn("DPS8,IO32,ACQ4 ect.", PcieErrorCodes.ErrorMessages[iRelt]);
+                    return;
+                }
+                cardCount = tempCardCount;
+            }
+            catch (ErrorHandler.Models.SITEException err)
+            {
+                throw;
+            }
+            catch (Exception err)
+            {
+                Logger.LogExceptionStack(err);
+            }
+            finally
+            {
+                pinBusIDArray.Free();
+                pinHandleIDArray.Free();
+            }
+        }
+
+        /// <summary>
+        /// 初始化将PCIE连接至设备
+        /// </summary>
+        /// <param name="busIDArray">发现设备BUSID输出数组</param>
+        /// <param name="handleArray">发现设备Hanle输出数组</param>
+        /// <param name="cardCount">发现设备数量</param>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static unsafe void Initial(ref Int32[] busIDArray, ref Int32[] handleArray, ref Int32 cardCount)
+        {
+            GCHandle pinBusIDArray = GCHandle.Alloc(busIDArray, GCHandleType.Pinned);
+            GCHandle pinHandleIDArray = GCHandle.Alloc(handleArray, GCHandleType.Pinned);
+
+            int tempCardCount = cardCount;
 
             int iRelt = -1;
             try
@@ -163,55 +196,6 @@ namespace Teldetra.CardDriver
             {
                 pinBusIDArray.Free();
                 pinHandleIDArray.Free();
-                pinUESum.Free();
-            }
-        }
-
-        /// <summary>
-        /// 初始化将PCIE连接至设备
-        /// </summary>
-        /// <param name="busIDArray">发现设备BUSID输出数组</param>
-        /// <param name="handleArray">发现设备Hanle输出数组</param>
-        /// <param name="cardCount">发现设备数量</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static unsafe void Initial(ref Int32[] busIDArray, ref Int32[] handleArray, ref Int32 cardCount)
-        {
-            uint[] uESum = new UInt32[32];
-
-            GCHandle pinBusIDArray = GCHandle.Alloc(busIDArray, GCHandleType.Pinned);
-            GCHandle pinHandleIDArray = GCHandle.Alloc(handleArray, GCHandleType.Pinned);
-            GCHandle pinUESum = GCHandle.Alloc(uESum, GCHandleType.Pinned);
-
-            int tempCardCount = cardCount;
-
-            int iRelt = -1;
-            try
-            {
-                iRelt = MulPcieNative.MulPCIE_Init_AllCard((uint*)pinBusIDArray.AddrOfPinnedObject().ToPointer(), (uint*)pinHandleIDArray.AddrOfPinnedObject().ToPointer(), (uint*)(&tempCardCount));
-                if (iRelt != 0)
-                {
-                    if (!PcieErrorCodes.ErrorMessages.ContainsKey(iRelt))
-                    {
-                        iRelt = -255;
-                    }
-                    Logger.Warn("DPS8,IO32,ACQ4 ect.".ToString(), PcieErrorCodes.ErrorMessages[iRelt]);
-                    return;
-                }
-                cardCount = tempCardCount;
-            }
-            catch (ErrorHandler.Models.SITEException err)
-            {
-                throw;
-            }
-            catch (Exception err)
-            {
-                Logger.LogExceptionStack(err);
-            }
-            finally
-            {
-                pinBusIDArray.Free();
-                pinHandleIDArray.Free();
-                pinUESum.Free();
             }
         }
 
@@ -419,7 +403,7 @@ namespace Teldetra.CardDriver
                 pinIntSize.Free();
                 for (int i = 0; i < deviceCount; i++)
                 {
-                    Marshal.FreeHGlobal((IntPtr)((UInt32*)(*(pdataArray + i))));
+                    Marshal.FreeHGlobal((IntPtr)pdataArray[i]);
                 }
                 Marshal.FreeHGlobal((IntPtr)pdataArray);
             }
@@ -771,7 +755,7 @@ namespace Teldetra.CardDriver
                 pinIntSize.Free();
                 for (int i = 0; i < deviceCount; i++)
                 {
-                    Marshal.FreeHGlobal((IntPtr)((UInt32*)(*(pdataArray + i))));
+                    Marshal.FreeHGlobal((IntPtr)pdataArray[i]);
                 }
                 Marshal.FreeHGlobal((IntPtr)pdataArray);
             }
