@@ -9,10 +9,10 @@ namespace PcieRegisterDemo
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int RunRegisterTest()
         {
-            int[] numArray = new int[0x40];
-            int[] numArray2 = new int[0x40];
+            int[] busIDArray = new int[0x40];
+            int[] handleArray = new int[0x40];
             int numberOfCards = 0;
-            CardDriver2.Initial(ref numArray, ref numArray2, ref numberOfCards);
+            CardDriver2.Initial(ref busIDArray, ref handleArray, ref numberOfCards);
             if (numberOfCards == 0)
             {
                 Console.WriteLine("Don't find any zalsaza pcie card in the tester.");
@@ -26,7 +26,7 @@ namespace PcieRegisterDemo
 
             for (int i = 0; i < numberOfCards; i++)
             {
-                cardNo[i] = numArray2[i];
+                cardNo[i] = handleArray[i];
                 regOffset[i] = 0x604;
                 regNumber[i] = 1;
                 regValue[i] = new int[] { 0x4d2 };
@@ -53,10 +53,10 @@ namespace PcieRegisterDemo
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int RunDmaTest()
         {
-            int[] numArray = new int[0x40];
-            int[] numArray2 = new int[0x40];
+            int[] busIDArray = new int[0x40];
+            int[] handleArray = new int[0x40];
             int numberOfCards = 0;
-            CardDriver2.Initial(0x10000101, ref numArray, ref numArray2, ref numberOfCards);
+            CardDriver2.Initial(0x10000101, ref busIDArray, ref handleArray, ref numberOfCards);
             if (numberOfCards == 0)
             {
                 Console.WriteLine("Don't find any zalsaza pcie card in the tester.");
@@ -69,7 +69,7 @@ namespace PcieRegisterDemo
             int[][] readData = new int[numberOfCards][];
             for (int i = 0; i < numberOfCards; i++)
             {
-                cardNo[i] = numArray2[i];
+                cardNo[i] = handleArray[i];
                 dmaAddr[i] = 0x604L;
                 dmaNumber[i] = 4;
                 writeData[i] = new int[] { 0x4d2, 0x12345678, 0x12345670, 0x12345671 };
